@@ -99,8 +99,8 @@ namespace Evleria.Gta5Installer {
     static bool Same(string a, string b) {
       // Trimming makes "C:\Games\GTA\" and "C:\Games\GTA" compare equal. Case is ignored as on
       // Windows paths.
-      string x = Path.GetFullPath(a).TrimEnd('\\');
-      return string.Equals(x, Path.GetFullPath(b).TrimEnd('\\'),
+      string x = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar);
+      return string.Equals(x, Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar),
         StringComparison.OrdinalIgnoreCase);
     }
 
@@ -141,9 +141,9 @@ namespace Evleria.Gta5Installer {
     bool BackupGood(FileEntry f) {
       try {
         if (string.IsNullOrEmpty(f.backup) || !File.Exists(f.backup)) return false;
-        // The trailing backslash keeps a sibling folder such as "backups-old" from passing the
+        // The trailing separator keeps a sibling folder such as "backups-old" from passing the
         // prefix test.
-        string bdir = Path.GetFullPath(Path.Combine(opt.State, "backups")).TrimEnd('\\') + "\\";
+        string bdir = Path.GetFullPath(Path.Combine(opt.State, "backups")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!Path.GetFullPath(f.backup).StartsWith(bdir, StringComparison.OrdinalIgnoreCase))
           return false;
         // A safety copy with no recorded hash is accepted as it stands.
@@ -269,7 +269,7 @@ namespace Evleria.Gta5Installer {
       Step("check", "run");
       // Normalised once so every Same comparison and the recorded gameDir use the same trimmed
       // full path.
-      dir = Path.GetFullPath(dir).TrimEnd('\\');
+      dir = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar);
       Recover();
       // Every decision is made from the path the caller chose, not from the
       // manifest lookup the check engine does on its own, which a manifest can
@@ -288,7 +288,7 @@ namespace Evleria.Gta5Installer {
             && File.Exists(Path.Combine(stateOld.gameDir, "GTA5.exe"))) {
           Manifest found = ManifestFor(stateOld.gameDir);
           if (found != null && found.files.Any(f =>
-            File.Exists(Path.Combine(stateOld.gameDir, f.rel.Replace('/', '\\')))))
+            File.Exists(Path.Combine(stateOld.gameDir, f.rel.Replace('/', Path.DirectorySeparatorChar)))))
             throw new InstallError("installedElsewhere",
               L.S("elsewhere", stateOld.gameDir));
         }
@@ -425,7 +425,7 @@ namespace Evleria.Gta5Installer {
               // Never overwrite a safety copy silently. A second different
               // file under one path becomes its own dated copy and the
               // record keeps both.
-              string bp = Path.Combine(backupDir, f.Key.Replace('/', '\\'));
+              string bp = Path.Combine(backupDir, f.Key.Replace('/', Path.DirectorySeparatorChar));
               Directory.CreateDirectory(Path.GetDirectoryName(bp));
               File.Copy(tp, bp, true);
               if (ShaFile(bp) != cur) throw new IOException("backup differs");
@@ -557,7 +557,7 @@ namespace Evleria.Gta5Installer {
       Manifest m = ManifestFor(dir);
       string d = dir ?? (m != null ? m.gameDir : null);
       if (d == null) throw new InstallError("notInstalled", L.S("e.notInstalled"));
-      d = Path.GetFullPath(d).TrimEnd('\\');
+      d = Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar);
       var p = new RemovePlan { GameDir = d, M = m, NoManifest = m == null };
       if (!Directory.Exists(d)) {
         // The record is the last thing Evleria still has of a folder the

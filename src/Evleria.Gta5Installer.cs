@@ -65,11 +65,11 @@ namespace Evleria.Gta5Installer {
                 try {
                     // path rule (inside the reversal closure): only restore/remove file paths under the selected game folder or the supporting folder, and saved keeps under this transaction's own folder — a forged journal must not rewrite arbitrary files
                     var j = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Journal>(File.ReadAllText(Path.Combine(d, "journal.json")));
-                    string game = Path.GetFullPath(j.gameDir).TrimEnd('\\') + "\\", own = Path.GetFullPath(state).TrimEnd('\\') + "\\";
+                    string game = Path.GetFullPath(j.gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, own = Path.GetFullPath(state).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     // Keeps only entries whose target resolves under the game folder or the state
                     // folder and whose saved copy, if any, lies in this transaction's own folder;
-                    // the trailing backslash stops a sibling like "Game2" from matching "Game".
-                    j.entries = j.entries.Where(e => { string px = Path.GetFullPath(e.path); return (px.StartsWith(game, StringComparison.OrdinalIgnoreCase) || px.StartsWith(own, StringComparison.OrdinalIgnoreCase)) && (e.saved == null || Path.GetFullPath(e.saved).StartsWith(Path.GetFullPath(d).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)); }).ToList();
+                    // the trailing separator stops a sibling like "Game2" from matching "Game".
+                    j.entries = j.entries.Where(e => { string px = Path.GetFullPath(e.path); return (px.StartsWith(game, StringComparison.OrdinalIgnoreCase) || px.StartsWith(own, StringComparison.OrdinalIgnoreCase)) && (e.saved == null || Path.GetFullPath(e.saved).StartsWith(Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)); }).ToList();
                     Undo(j, state, new string[0]);
                     any = true;
                 }

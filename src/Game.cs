@@ -25,7 +25,7 @@ internal static class GameFinder {
                 // Normalise before judging: registry and launcher data arrive with
                 // relative segments and forward slashes, and a folder that is the
                 // same game under two spellings is still one game.
-                string full = Path.GetFullPath(d.Trim().Trim('"')).TrimEnd('\\');
+                string full = Path.GetFullPath(d.Trim().Trim('"')).TrimEnd(Path.DirectorySeparatorChar);
                 // A folder counts only if it holds GTA5.exe. Duplicates are compared without
                 // regard to case.
                 if (File.Exists(Path.Combine(full, "GTA5.exe")) &&

@@ -55,13 +55,13 @@ internal static class Owned {
         if (!IsAllowed(rel) && rel != Sidecar && rel != Log)
             throw new InstallError("badPath", rel);
 
-        // Trimming the trailing backslash lets the prefix test below add exactly one separator.
-        string root = Path.GetFullPath(dir).TrimEnd('\\');
-        string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
+        // Trimming the trailing separator lets the prefix test below add exactly one separator.
+        string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar);
+        string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
 
         // Requiring root plus a separator rejects a sibling such as "GameX" for "Game", and
         // rejects the root itself.
-        if (!full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InstallError("badPath", rel);
 
         // Every segment that already exists must be a real item, not a link.
