@@ -133,8 +133,10 @@ namespace Evleria.ServiceStandIn {
           Reply(c, 200, new Dictionary<string, object> { { "online", false }, { "wins", wins }, { "target", target } });
           return;
         case "/api/gta/bridge/unpair":
-          if (token == null || !installs.Remove(token)) { Error(c, 401, "unknownToken"); return; }
-          Console.WriteLine("UNPAIRED");
+          string dir;
+          if (token == null || !installs.TryGetValue(token, out dir)) { Error(c, 401, "unknownToken"); return; }
+          installs.Remove(token);
+          Console.WriteLine("UNPAIRED " + dir);
           Reply(c, 200, new { ok = true });
           return;
         }
