@@ -114,7 +114,7 @@ namespace Evleria.Gta5Installer.Tests {
       string game = Game(), state = Temp(), dll = Rel(game, "scripts/EvleriaBridge.dll");
       Engine e = New(state);
       Assert.Null(e.Detect(game));
-      Write(game, "scripts/EvleriaBridge.dll", "");
+      Directory.CreateDirectory(Path.GetDirectoryName(dll));
       File.WriteAllBytes(dll, Resource("EvleriaBridge.dll"));
       InstalledInfo i = e.Detect(game);
       Assert.Equal("1.8.15", i.Version);

@@ -13,7 +13,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 
 namespace Evleria.ServiceStandIn {
-  class Pair { public string Id, Secret, Code, GameDir, State = "pending", Token; }
+  class Pair { public string Id, Secret, Code, GameDir, State = "pending", Token; public DateTime Started = DateTime.UtcNow; }
 
   static class Service {
     const int MaxWaiting = 3;
@@ -98,7 +98,8 @@ namespace Evleria.ServiceStandIn {
         switch (path) {
         case "/api/gta/pair/start":
           if (string.IsNullOrEmpty(Str(b, "secret"))) { Error(c, 400, "badRequest"); return; }
-          if (pairs.Values.Count(x => x.State == "pending") >= MaxWaiting) { Error(c, 429, "tooManyPairs"); return; }
+          // A code waits five minutes at most, as long as the installer polls.
+          if (pairs.Values.Count(x => x.State == "pending" && x.Started > DateTime.UtcNow.AddMinutes(-5)) >= MaxWaiting) { Error(c, 429, "tooManyPairs"); return; }
           // Six digits, unique among the pairings the service knows.
           string code;
           var four = new byte[4];
