@@ -285,7 +285,8 @@ namespace Evleria.Gta5Installer {
         Manifest stateOld = Manifest.Load(opt.State);
         if (stateOld != null && !Same(stateOld.gameDir, dir)
             && Directory.Exists(stateOld.gameDir)
-            && File.Exists(Path.Combine(stateOld.gameDir, "GTA5.exe"))) {
+            && (File.Exists(Path.Combine(stateOld.gameDir, "GTA5.exe"))
+              || File.Exists(Path.Combine(stateOld.gameDir, "GTA5_Enhanced.exe")))) {
           Manifest found = ManifestFor(stateOld.gameDir);
           if (found != null && found.files.Any(f =>
             File.Exists(Path.Combine(stateOld.gameDir, f.rel.Replace('/', Path.DirectorySeparatorChar)))))
@@ -680,7 +681,7 @@ namespace Evleria.Gta5Installer {
         // removal aimed at some other root must not cost the one Evleria still
         // tracks.
         if (File.Exists(manPath)
-            && (p.M == null || Manifest.Load(opt.State) == null
+            && (Manifest.Load(opt.State) == null
               || Same(Manifest.Load(opt.State).gameDir, p.GameDir)))
           File.Delete(manPath);
         tran.Commit();

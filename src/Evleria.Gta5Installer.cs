@@ -35,14 +35,17 @@ namespace Evleria.Gta5Installer {
             // its saved file.
             j.entries.Add(e); Write();
         }
-        public void Rollback() { Undo(j, null, new string[0]); TryDelete(folder); }
+        public void Rollback() { if (Undo(j, null, new string[0])) TryDelete(folder); }
         /// <summary>
         /// Committing just discards the journal and its saved copies; the changed files stay.
         /// </summary>
         public void Commit() { TryDelete(folder); }
         static void TryDelete(string f) { try { Directory.Delete(f, true); } catch {} }
 
-        static void Undo(Journal jr, string state, string[] extra) {
+        // False when any entry could not be put back, so the caller keeps the journal and its saved
+        // copies for the next start.
+        static bool Undo(Journal jr, string state, string[] extra) {
+            bool ok = true;
             // Reverse order restores the earliest-recorded state last, so undo mirrors the order
             // the changes were made.
             foreach (var e in jr.entries.AsEnumerable().Reverse()) {
@@ -51,8 +54,9 @@ namespace Evleria.Gta5Installer {
                     // deleted.
                     if (e.existed) { if (e.saved != null && File.Exists(e.saved)) File.Copy(e.saved, e.path, true); }
                     else if (File.Exists(e.path)) File.Delete(e.path);
-                } catch {}
+                } catch { ok = false; }
             }
+            return ok;
         }
         /// <summary>
         /// Called at startup for transactions left behind by a crash; returns true if at least one
@@ -66,16 +70,18 @@ namespace Evleria.Gta5Installer {
                     // path rule (inside the reversal closure): only restore/remove file paths under the selected game folder or the supporting folder, and saved keeps under this transaction's own folder — a forged journal must not rewrite arbitrary files
                     var j = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Journal>(File.ReadAllText(Path.Combine(d, "journal.json")));
                     string game = Path.GetFullPath(j.gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, own = Path.GetFullPath(state).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                    // Keeps only entries whose target resolves under the game folder or the state
-                    // folder and whose saved copy, if any, lies in this transaction's own folder;
-                    // the trailing separator stops a sibling like "Game2" from matching "Game".
-                    j.entries = j.entries.Where(e => { string px = Path.GetFullPath(e.path); return (px.StartsWith(game, StringComparison.OrdinalIgnoreCase) || px.StartsWith(own, StringComparison.OrdinalIgnoreCase)) && (e.saved == null || Path.GetFullPath(e.saved).StartsWith(Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)); }).ToList();
-                    Undo(j, state, new string[0]);
+                    // Keeps only entries whose target resolves under the game folder, if it holds the
+                    // game, or the state folder and whose saved copy, if any, lies in this
+                    // transaction's own folder; the trailing separator stops a sibling like "Game2"
+                    // from matching "Game".
+                    bool isGame = File.Exists(game + "GTA5.exe") || File.Exists(game + "GTA5_Enhanced.exe");
+                    j.entries = j.entries.Where(e => { string px = Path.GetFullPath(e.path); return ((isGame && px.StartsWith(game, StringComparison.OrdinalIgnoreCase)) || px.StartsWith(own, StringComparison.OrdinalIgnoreCase)) && (e.saved == null || Path.GetFullPath(e.saved).StartsWith(Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)); }).ToList();
+                    if (!Undo(j, state, new string[0])) continue;
                     any = true;
                 }
                 catch {}
                 // Runs whether or not the journal parsed, so an unreadable journal is dropped
-                // rather than retried on every start.
+                // rather than retried on every start; one that could not be undone is kept.
                 TryDelete(d);
             }
             return any;

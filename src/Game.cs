@@ -117,13 +117,14 @@ internal class EvleriaClient {
         req.Timeout = 8000;
         req.ReadWriteTimeout = 8000;
         if (token != null) req.Headers["X-Evleria-Token"] = token;
-        if (body != null) {
-            byte[] data = Encoding.UTF8.GetBytes(json.Serialize(body));
-            req.ContentType = "application/json";
-            req.ContentLength = data.Length;
-            using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);
-        }
         try {
+            // Inside the try, because sending the body is where a refused connection shows first.
+            if (body != null) {
+                byte[] data = Encoding.UTF8.GetBytes(json.Serialize(body));
+                req.ContentType = "application/json";
+                req.ContentLength = data.Length;
+                using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+            }
             // An empty or "null" body comes back as an empty dictionary, never null.
             using (HttpWebResponse r = (HttpWebResponse)req.GetResponse())
             using (StreamReader sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8))

@@ -188,9 +188,9 @@ internal static class Checks {
         r.ScriptHookV = f("ScriptHookV.dll");
         if (r.ScriptHookV && r.Gta5) {
             try {
-                // The game is compared by its file build part and the hook by its major part.
+                // Both carry the game build in their file build part, as in 1.0.3258.0.
                 r.GameBuild  = FileVersionInfo.GetVersionInfo(Path.Combine(dir, "GTA5.exe")).FileBuildPart;
-                r.ShvBuild   = FileVersionInfo.GetVersionInfo(Path.Combine(dir, "ScriptHookV.dll")).FileMajorPart;
+                r.ShvBuild   = FileVersionInfo.GetVersionInfo(Path.Combine(dir, "ScriptHookV.dll")).FileBuildPart;
                 // Only call it old when both builds read back as real ones; a mod
                 // built on neither is not something to assert about.
                 r.ShvOld = r.GameBuild > 1000 && r.ShvBuild > 1000 && r.ShvBuild < r.GameBuild;

@@ -79,7 +79,8 @@ namespace Evleria.Gta5Installer {
       try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
       try {
         using (Stream s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("EvleriaLogo.png")) {
-          logo = Image.FromStream(s);
+          // A copy, because an image read from a stream needs that stream for as long as it lives.
+          using (Image i = Image.FromStream(s)) logo = new Bitmap(i);
         }
       } catch { logo = null; }
 
@@ -114,10 +115,10 @@ namespace Evleria.Gta5Installer {
       // rebuilding the page or starting a second job during one that is already running.
       watch.Tick += delegate { if (onWatch != null && !working) onWatch(); };
       FormClosing += delegate(object s, FormClosingEventArgs e) {
-        // Closing is refused only while the worker is in the backup, files or finish steps. Before
-        // that, closing just sets the flag, and the install loop polls it through the cancel
-        // callback.
-        if (working && step == "progress" && filesStage) { e.Cancel = true; return; }
+        // Closing is refused while a removal or a prerequisite install runs, and while an install
+        // is in the backup, files or finish steps. Before those steps, closing just sets the flag,
+        // and the install loop polls it through the cancel callback.
+        if (working && (step != "progress" || filesStage)) { e.Cancel = true; return; }
         // Worker threads check this flag before calling BeginInvoke, so that they do not marshal
         // onto a form that is being torn down.
         closing = true;
@@ -217,8 +218,9 @@ namespace Evleria.Gta5Installer {
 
     void Page(string stepKey) {
       step = stepKey;
-      // onWatch is reset so that a timer tick never redraws a page that has already been replaced.
-      onWatch = null;
+      // onWatch and redrawChecks are reset so that neither a timer tick nor a finished job redraws
+      // a page that has already been replaced.
+      onWatch = null; redrawChecks = null;
       content.SuspendLayout();
       // Old controls are disposed as well as removed. Clear alone would leave their handles and
       // event subscriptions alive.
@@ -472,6 +474,8 @@ namespace Evleria.Gta5Installer {
           ForeColor = Theme.Text, BackColor = Theme.Raised
         });
       }
+      // Disposed once it has closed and the clicked item has run.
+      menu.Closed += delegate { BeginInvoke((Action)menu.Dispose); };
       menu.Show(pick, new Point(0, pick.Height));
     }
 

@@ -40,7 +40,7 @@ if [ -n "$enhanced" ]; then pe "$game/GTA5_Enhanced.exe" "1.0.$build.0" "Grand T
 else pe "$game/GTA5.exe" "1.0.$build.0" "Grand Theft Auto V"; fi
 printf 'RPF7 common' > "$game/common.rpf"
 printf 'RPF7 x64a' > "$game/x64a.rpf"
-[ -n "$noshv" ] || pe "$game/ScriptHookV.dll" "$shv.0.0.0" "Script Hook V"
+[ -n "$noshv" ] || pe "$game/ScriptHookV.dll" "1.0.$shv.0" "Script Hook V"
 [ -n "$noasi" ] || printf 'ASI loader stand-in' > "$game/dinput8.dll"
 if [ -z "$noshvdn" ]; then
   printf 'SHVDN loader stand-in' > "$game/ScriptHookVDotNet.asi"
@@ -58,7 +58,7 @@ if [ -n "$zipdir" ]; then
   t=$(mktemp -d)
   n=ScriptHookV_1.0.$build.0
   mkdir -p "$t/$n/bin"
-  pe "$t/$n/bin/ScriptHookV.dll" "$build.0.0.0" "Script Hook V"
+  pe "$t/$n/bin/ScriptHookV.dll" "1.0.$build.0" "Script Hook V"
   printf 'ASI loader stand-in' > "$t/$n/bin/dinput8.dll"
   head -c 60000 /dev/urandom > "$t/$n/bin/NativeTrainer.asi"
   mkdir -p "$zipdir"

@@ -65,7 +65,7 @@ namespace Evleria.Gta5Installer.Tests {
       Assert.Equal(0, r.code);
       Assert.Empty(Checks.Inspect(game).Missing);
       string backup = Directory.GetFiles(Path.Combine(state, "prereq-backups"), "ScriptHookV.dll", SearchOption.AllDirectories)[0];
-      Assert.Equal(3095, FileVersionInfo.GetVersionInfo(backup).FileMajorPart);
+      Assert.Equal(3095, FileVersionInfo.GetVersionInfo(backup).FileBuildPart);
 
       string bad = Path.Combine(downloads, "ScriptHookV_bad.zip");
       using (var z = ZipFile.Open(bad, ZipArchiveMode.Create)) z.CreateEntry("bin/dinput8.dll");
@@ -75,10 +75,19 @@ namespace Evleria.Gta5Installer.Tests {
     }
 
     [Fact]
-    public void Install_with_evleria_closed_says_so() {
-      var r = Cli("install", "--dir", Game(), "--state", Temp(), "--url", "http://127.0.0.1:1");
+    public void With_evleria_closed_install_and_status_say_so_and_remove_flags_the_unpair() {
+      string game = Game(), state = Temp();
+      var r = Cli("install", "--dir", game, "--state", state, "--url", "http://127.0.0.1:1");
       Assert.Equal(1, r.code);
       Assert.Contains("ERROR noEvleria", r.output);
+
+      // An install whose Evleria has since been closed.
+      Write(game, "scripts/EvleriaBridge.ini", OurIni + "Token=" + new string('a', 64) + "\r\n");
+      new Manifest { gameDir = game, evleriaUrl = "http://127.0.0.1:1", files = { new FileEntry { rel = "scripts/EvleriaBridge.ini" } } }.Save(state);
+      Assert.Equal(L.S("e.noEvleria"), Cli("status", "--state", state).output.Trim());
+      r = Cli("remove", "--state", state);
+      Assert.Equal(0, r.code);
+      Assert.Contains("UNPAIRFAILED", r.output);
     }
 
     [Fact]

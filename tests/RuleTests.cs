@@ -65,11 +65,24 @@ namespace Evleria.Gta5Installer.Tests {
       t.Keep(dll); File.WriteAllText(dll, "new");
       t.Keep(outside); File.WriteAllText(outside, "must stay");
 
+      // A journal whose folder holds no game is not trusted with it.
+      var elsewhere = new Transaction(state, "remove", Path.GetDirectoryName(outside));
+      elsewhere.Keep(outside); File.WriteAllText(outside, "must stay too");
+
       Assert.True(Transaction.Recover(state));
       Assert.Equal("before", File.ReadAllText(ini));
       Assert.False(File.Exists(dll));
-      Assert.True(File.Exists(outside));
+      Assert.Equal("must stay too", File.ReadAllText(outside));
       Assert.Empty(Directory.GetDirectories(Path.Combine(state, "tx")));
+
+      // A rollback that cannot put a locked file back keeps its journal for the next start.
+      t = new Transaction(state, "install", game);
+      t.Keep(ini); File.WriteAllText(ini, "after");
+      Run("chattr", "+i", ini);
+      try { t.Rollback(); } finally { Run("chattr", "-i", ini); }
+      Assert.Equal("after", File.ReadAllText(ini));
+      Assert.True(Transaction.Recover(state));
+      Assert.Equal("before", File.ReadAllText(ini));
     }
   }
 }
