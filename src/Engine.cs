@@ -120,7 +120,7 @@ namespace Evleria.Gta5Installer {
       string d = dir ?? (state != null ? state.gameDir : null);
       if (d != null) {
         try {
-          string path = Owned.Target(d, "scripts/EvleriaBridge.install.json");
+          string path = Owned.Target(d, Owned.Sidecar);
           if (File.Exists(path)) {
             inRoot = Manifest.Read(path);
             // A manifest inside the folder that names a different gameDir, as in a copied game
@@ -205,7 +205,7 @@ namespace Evleria.Gta5Installer {
         // unparsable version is an update. With nothing detected, Mode stays as InstallPlan sets
         // it.
         plan.Mode = inst.Version != null && Version.TryParse(inst.Version, out cur)
-          && Version.TryParse("1.8.15", out want) && cur >= want
+          && Version.TryParse(Program.Version, out want) && cur >= want
           ? "repair" : "update";
       }
       string logo = LogoSha();
@@ -322,7 +322,7 @@ namespace Evleria.Gta5Installer {
       // Called only for its exceptions. A path that Owned.Target rejects stops the install before
       // any pairing or write.
       foreach (string rel in Owned.Known.Concat(new[] {
-          "scripts/EvleriaBridge.install.json", "ChaosMod.asi" }))
+          Owned.Sidecar, "ChaosMod.asi" }))
         Owned.Target(dir, rel);
 
       // Refuse a root we cannot write before anything exists to undo.
@@ -341,7 +341,7 @@ namespace Evleria.Gta5Installer {
       // 32 random bytes give 64 hex characters.
       string secret = RandomHex(32);
       var pair = evleria.Call("POST", "/api/gta/pair/start", new Dictionary<string, object> {
-        { "secret", secret }, { "gameDir", dir }, { "version", "1.8.15" } }, null);
+        { "secret", secret }, { "gameDir", dir }, { "version", Program.Version } }, null);
       string pairId = Convert.ToString(pair["pairId"]);
       // Recorded at once so that the finally block in Install cancels this pairing on any exit
       // after this point.
@@ -398,10 +398,10 @@ namespace Evleria.Gta5Installer {
 
       var old = oldM != null
         ? oldM.files.ToDictionary(f => f.rel, f => f) : new Dictionary<string, FileEntry>();
-      string logoSha = Sha(Resource("EvleriaLogo.png"));
+      string logoSha = LogoSha();
 
       var m = new Manifest {
-        schema = 2, gameDir = dir, version = "1.8.15",
+        schema = 2, gameDir = dir, version = Program.Version,
         installedAt = DateTime.UtcNow.ToString("o"),
         evleriaUrl = evleria.Url
       };
@@ -474,7 +474,7 @@ namespace Evleria.Gta5Installer {
           else File.Move(tmp, tp);
           AfterWrite();
         }
-        string manPath = Owned.Target(dir, "scripts/EvleriaBridge.install.json");
+        string manPath = Owned.Target(dir, Owned.Sidecar);
         tran.Keep(manPath);
         m.WriteTo(manPath);
         Step("files", "ok");
@@ -485,7 +485,7 @@ namespace Evleria.Gta5Installer {
         // Completed before Commit. If the service refuses, the catch rolls the files back.
         evleria.Call("POST", "/api/gta/pair/complete", new Dictionary<string, object> {
           { "pairId", pairId }, { "secret", secret }, { "gameDir", dir },
-          { "version", "1.8.15" }, { "files", m.files.Select(x => x.rel).ToArray() } }, null);
+          { "version", Program.Version }, { "files", m.files.Select(x => x.rel).ToArray() } }, null);
         // Cleared so that the finally block in Install does not cancel a pairing that was
         // completed.
         pendingPair = null;
@@ -521,7 +521,7 @@ namespace Evleria.Gta5Installer {
         // does not undo anything.
         string r = MenyooBoost.TurnOn(dir, backupDir, out bool boosted);
         // Both manifests record the boost, so removal knows to restore the Menyoo settings.
-        if (boosted) { m.menyooBoostSet = true; m.Save(opt.State); m.WriteTo(Owned.Target(dir, "scripts/EvleriaBridge.install.json")); }
+        if (boosted) { m.menyooBoostSet = true; m.Save(opt.State); m.WriteTo(Owned.Target(dir, Owned.Sidecar)); }
         MenyooNote = L.S(r); Log(MenyooNote);
       } catch (Exception) { MenyooNote = L.S("m.menyooUnknown"); Log(MenyooNote); }
       Step("finish", "ok");
@@ -596,12 +596,12 @@ namespace Evleria.Gta5Installer {
         p.Remove.Add(f.rel);
         if (backupOk) p.Restore.Add(f);
       }
-      string log = Owned.Target(d, "scripts/EvleriaBridge.log");
+      string log = Owned.Target(d, Owned.Log);
       // A lone log does not make an install. It is removed only alongside other files of ours or
       // when a record exists.
-      if (File.Exists(log) && Owned.ProvenByItself("scripts/EvleriaBridge.log", log, logo)
+      if (File.Exists(log) && Owned.ProvenByItself(Owned.Log, log, logo)
           && (p.Remove.Count > 0 || m != null))
-        p.Remove.Add("scripts/EvleriaBridge.log");
+        p.Remove.Add(Owned.Log);
       // A fork with no manifest here was installed by hand and must not be
       // switched off as ours.
       if (m == null && File.Exists(Path.Combine(d, "ChaosMod.asi"))) p.AsiKept = true;
@@ -671,7 +671,7 @@ namespace Evleria.Gta5Installer {
             tran.Keep(mp);
             MenyooBoost.Restore(p.GameDir);
           }
-          string manOtherPath = Owned.Target(p.GameDir, "scripts/EvleriaBridge.install.json");
+          string manOtherPath = Owned.Target(p.GameDir, Owned.Sidecar);
           tran.Keep(manOtherPath);
           if (File.Exists(manOtherPath)) File.Delete(manOtherPath);
         }

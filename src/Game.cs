@@ -190,7 +190,7 @@ internal static class Prereqs {
             // somebody in the middle, a truncation, or the wrong asset.
             if (new FileInfo(zip).Length != ShvdnSize) throw new InstallError("prereqBad", L.S("p.bad", "ScriptHookVDotNet"));
             // SHVDN must be at least 3.6, judged from ScriptHookVDotNet3.dll.
-            CopyFromZip(zip, gameDir, backupDir, ShvdnFiles, "ScriptHookVDotNet3.dll", 3, 6);
+            CopyFromZip(zip, gameDir, backupDir, ShvdnFiles, "ScriptHookVDotNet3.dll", Checks.MinShvdn.Major, Checks.MinShvdn.Minor);
         } finally { try { File.Delete(zip); } catch (Exception) { } }
     }
 

@@ -181,7 +181,7 @@ namespace Evleria.Gta5Installer {
       TextRenderer.DrawText(g, "Evleria", fHead, new Point(Px(74), Px(14)), Theme.Text, TextFormatFlags.NoPadding);
       TextRenderer.DrawText(g, "GTA V Legacy", fSmall, new Point(Px(74), Px(36)), Theme.Text2, TextFormatFlags.NoPadding);
 
-      string ver = "v1.8.15";
+      string ver = "v" + Program.Version;
       Size vs = TextRenderer.MeasureText(ver, fSmall);
       RectangleF badge = new RectangleF(head.Width - Px(28) - vs.Width - Px(16), Px(22), vs.Width + Px(16), Px(26));
       using (GraphicsPath path = Theme.Round(badge, Px(13))) {
@@ -367,7 +367,7 @@ namespace Evleria.Gta5Installer {
       Page("welcome");
       mode = "install";
       Text2(L.S("w.title"), fTitle, Theme.Text, 2);
-      Text2(L.S("w.version", "1.8.15"), fSmall, Theme.BrandText, 10);
+      Text2(L.S("w.version", Program.Version), fSmall, Theme.BrandText, 10);
       Text2(L.S("w.lead"), fBody, Theme.Text2, 18);
       OpenCard();
       Row("\u2713", Theme.Ok, L.S("w.a1"), L.S("w.a1d"));
@@ -386,7 +386,7 @@ namespace Evleria.Gta5Installer {
       Version iv, bv;
       // cmp stays -1 when the installed version is unknown or cannot be parsed, so such installs
       // are offered an update rather than a repair.
-      if (known && Version.TryParse(inst.Version, out iv) && Version.TryParse("1.8.15", out bv)) cmp = iv.CompareTo(bv);
+      if (known && Version.TryParse(inst.Version, out iv) && Version.TryParse(Program.Version, out bv)) cmp = iv.CompareTo(bv);
 
       Text2(L.S("m.title"), fTitle, Theme.Text, 10);
       OpenCard();
@@ -403,7 +403,7 @@ namespace Evleria.Gta5Installer {
       mode = cmp == 0 ? "repair" : "update";
       OpenCard();
       Row("\u21BB", Theme.BrandText, L.S(primKey),
-        cmp == 0 ? L.S("m.repairD") : cmp > 0 ? L.S("m.newerD", "1.8.15") : L.S("m.updateD", "1.8.15"));
+        cmp == 0 ? L.S("m.repairD") : cmp > 0 ? L.S("m.newerD", Program.Version) : L.S("m.updateD", Program.Version));
       Row("\u2715", Theme.Bad, L.S("b.remove"), L.S("m.removeD"));
       CloseCard();
 
@@ -636,7 +636,7 @@ namespace Evleria.Gta5Installer {
         BeginInvoke((Action)delegate {
           waitShvSince = DateTime.UtcNow;
           waitShvUntil = DateTime.UtcNow.AddMinutes(30);
-          try { System.Diagnostics.Process.Start("https://www.dev-c.com/gtav/scripthookv/"); } catch (Exception) {}
+          try { System.Diagnostics.Process.Start(Prereqs.ShvPage); } catch (Exception) {}
         });
         // The job ends with a waiting note. The actual install happens later through the timer in
         // DrawChecks.
@@ -831,7 +831,7 @@ namespace Evleria.Gta5Installer {
       Text2("\u2713", fCode, Theme.Ok, 2);
       Text2(L.S(mode == "update" ? "d.titleUpdate" : mode == "repair" ? "d.titleRepair" : "d.title"),
         fTitle, Theme.Text, 4);
-      Text2(L.S("d.version", "1.8.15"), fBody, Theme.BrandText, 16);
+      Text2(L.S("d.version", Program.Version), fBody, Theme.BrandText, 16);
       OpenCard();
       Text2(L.S("d.next"), fStrong, Theme.Text, 4);
       Text2(L.S("d.nextD"), fBody, Theme.Text2, 8);
@@ -1007,7 +1007,7 @@ namespace Evleria.Gta5Installer {
 
       f.inst = new InstalledInfo { GameDir = o.Dir, Version = "1.7.3", VersionKnown = true, HasManifest = true };
       f.ShowManage(); snap("8-manage-update");
-      f.inst.Version = "1.8.15";
+      f.inst.Version = Program.Version;
       f.ShowManage(); snap("9-manage-repair");
 
       RemovePlan plan = new RemovePlan { GameDir = o.Dir };
