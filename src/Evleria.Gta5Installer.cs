@@ -35,7 +35,7 @@ namespace Evleria.Gta5Installer {
             // its saved file.
             j.entries.Add(e); Write();
         }
-        public void Rollback() { if (Undo(j, null, new string[0])) TryDelete(folder); }
+        public void Rollback() { if (Undo(j)) TryDelete(folder); }
         /// <summary>
         /// Committing just discards the journal and its saved copies; the changed files stay.
         /// </summary>
@@ -44,7 +44,7 @@ namespace Evleria.Gta5Installer {
 
         // False when any entry could not be put back, so the caller keeps the journal and its saved
         // copies for the next start.
-        static bool Undo(Journal jr, string state, string[] extra) {
+        static bool Undo(Journal jr) {
             bool ok = true;
             // Reverse order restores the earliest-recorded state last, so undo mirrors the order
             // the changes were made.
@@ -76,7 +76,7 @@ namespace Evleria.Gta5Installer {
                     // from matching "Game".
                     bool isGame = File.Exists(game + "GTA5.exe") || File.Exists(game + "GTA5_Enhanced.exe");
                     j.entries = j.entries.Where(e => { string px = Path.GetFullPath(e.path); return ((isGame && px.StartsWith(game, StringComparison.OrdinalIgnoreCase)) || px.StartsWith(own, StringComparison.OrdinalIgnoreCase)) && (e.saved == null || Path.GetFullPath(e.saved).StartsWith(Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)); }).ToList();
-                    if (!Undo(j, state, new string[0])) continue;
+                    if (!Undo(j)) continue;
                     any = true;
                 }
                 catch {}

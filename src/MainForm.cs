@@ -421,7 +421,7 @@ namespace Evleria.Gta5Installer {
       // the picker and Browse are disabled.
       bool lockedToFound = inst != null;
       pick = new FlatButton { Field = true, Text = dir ?? "", Font = fBody };
-      pick.SetBounds(Px(Side), y, Px(H), Px(36));
+      pick.SetBounds(Px(Side), y, Px(640), Px(36));
       // The dropdown is enabled only when there is more than one folder to choose from.
       pick.Enabled = !lockedToFound && found.Count > 1;
       pick.Click += delegate { ChooseFolder(); };
@@ -557,16 +557,15 @@ namespace Evleria.Gta5Installer {
       if (r.IsLegacy && !r.Ready) {
         Text2(L.S("missing"), fSmall, Theme.Text2, 6);
         if (prereqNote != null) Text2(prereqNote, fSmall, prereqBad ? Theme.Bad : Theme.BrandText, 6);
-        bool closed = gameClosed;
         FlatButton fix = new FlatButton { Text = L.S("b.fix"), Look = FlatButton.Kind.Primary,
-          Enabled = working ? false : closed };
+          Enabled = !working && gameClosed };
         fix.SetBounds(LeftIn, y, Px(240), Px(36));
         fix.Click += delegate { FixMissing(); };
         host.Controls.Add(fix);
         // The zip option is offered only when Script Hook V or the ASI loader is what is missing.
         if (!r.ScriptHookV || r.ShvOld || !r.AsiLoader) {
           FlatButton zip = new FlatButton { Text = L.S("b.zip"),
-            Enabled = working ? false : closed };
+            Enabled = !working && gameClosed };
           zip.SetBounds(LeftIn + Px(250), y, Px(230), Px(36));
           zip.Click += delegate { PickShvZip(); };
           host.Controls.Add(zip);
@@ -720,7 +719,7 @@ namespace Evleria.Gta5Installer {
       }
       CloseCard();
       codeCard = OpenCard(Theme.Brand);
-      codeHint = Text2(L.S("p.code"), fBody, Theme.Text, 4);
+      Text2(L.S("p.code"), fBody, Theme.Text, 4);
       codeLabel = new Label { Text = "", Font = fCode, ForeColor = Color.White, BackColor = host.BackColor,
         TextAlign = ContentAlignment.MiddleCenter };
       codeLabel.SetBounds(LeftIn, y, WidthIn, Px(62));
@@ -733,14 +732,13 @@ namespace Evleria.Gta5Installer {
     readonly Dictionary<string, Label> stepSign = new Dictionary<string, Label>();
     readonly Dictionary<string, Label> stepName = new Dictionary<string, Label>();
     Label codeLabel;
-    Label codeHint;
     Card codeCard;
     string runningStep = "check";
 
     void SetStep(string k, string st) {
       // The engine reports steps from its worker thread, so the call is re-posted to the UI
       // thread.
-      if (InvokeRequired) { Action before = delegate { SetStep(k, st); }; BeginInvoke(before); return; }
+      if (InvokeRequired) { BeginInvoke((Action)delegate { SetStep(k, st); }); return; }
       Label sign, name;
       if (!stepSign.TryGetValue(k, out sign) || !stepName.TryGetValue(k, out name)) return;
       sign.Text = st == "ok" ? "\u2713" : st == "bad" ? "\u2715" : st == "run" ? "\u25CF" : "\u00B7";

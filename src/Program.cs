@@ -35,7 +35,7 @@ namespace Evleria.Gta5Installer
                     // sonst einen Dialog zeigen.
                     if (opt.Cli != null)
                     {
-                        Console.WriteLine("ERROR " + "alreadyRunning");
+                        Console.WriteLine("ERROR alreadyRunning");
                         return 3;
                     }
                     MessageBox.Show(L.S("alreadyRunning"), L.S("title"), MessageBoxButtons.OK, MessageBoxIcon.Information);
