@@ -296,11 +296,11 @@ namespace Evleria.Gta5Installer {
       }
       Manifest oldM = ManifestFor(dir);
 
-      Uri murl;
+      Uri url;
       // Only a loopback http address is accepted, so the pairing secret and the token are only
       // sent to this machine. The port is reused in the ini below.
-      if (!Uri.TryCreate(evleria.Url, UriKind.Absolute, out murl)
-          || !murl.IsLoopback || murl.Scheme != "http")
+      if (!Uri.TryCreate(evleria.Url, UriKind.Absolute, out url)
+          || !url.IsLoopback || url.Scheme != "http")
         throw new InstallError("badUrl", evleria.Url);
 
       // The Chaos part only comes along when the game folder has a chaosmod
@@ -380,7 +380,7 @@ namespace Evleria.Gta5Installer {
       // Lines end in CRLF. ReadToken's multiline "$" matches before "\n", and its "\s*" takes up
       // the "\r".
       string ini = "; Written by the Evleria GTA V installer. Do not share these tokens.\r\n"
-        + "[Evleria]\r\nPort=" + murl.Port.ToString(CultureInfo.InvariantCulture)
+        + "[Evleria]\r\nPort=" + url.Port.ToString(CultureInfo.InvariantCulture)
         + "\r\nToken=" + token + "\r\nChaosToken=" + chaos + "\r\n";
 
       var pending = new List<KeyValuePair<string, byte[]>> {

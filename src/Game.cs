@@ -78,12 +78,12 @@ internal static class GameFinder {
 
         // Last resort: the folders nobody registers but everybody uses.
         string pf  = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        string pf6 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        string pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         // These are handled like any other candidate, so they are added only if GTA5.exe exists
         // and no earlier path already matched.
         foreach (string d in new[] {
                      Path.Combine(pf,  "Rockstar Games", "Grand Theft Auto V"),
-                     Path.Combine(pf6, "Steam", "steamapps", "common", "Grand Theft Auto V"),
+                     Path.Combine(pf86, "Steam", "steamapps", "common", "Grand Theft Auto V"),
                      Path.Combine(pf,  "Epic Games", "GTAV") })
             add(d);
 
@@ -137,12 +137,12 @@ internal class EvleriaClient {
             if (r == null) throw new EvleriaDown();
             string text;
             using (StreamReader sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8)) text = sr.ReadToEnd();
-            Dictionary<string, object> body2 = null;
-            try { body2 = json.Deserialize<Dictionary<string, object>>(text); } catch { }
+            Dictionary<string, object> reply = null;
+            try { reply = json.Deserialize<Dictionary<string, object>>(text); } catch { }
             object c;
             // The server's own "code" is used when present, otherwise the status code. A bare 404
             // becomes "http404".
-            throw new EvleriaError(body2 != null && body2.TryGetValue("code", out c)
+            throw new EvleriaError(reply != null && reply.TryGetValue("code", out c)
                                        ? Convert.ToString(c) : "http" + (int)r.StatusCode, (int)r.StatusCode);
         }
     }

@@ -275,7 +275,7 @@ namespace Evleria.Gta5Installer {
     int WidthIn { get { return host != content ? host.Width - Px(Side) : Px(W) - Px(Side) * 2; } }
     int LeftIn { get { return host != content ? Px(20) : Px(Side); } }
 
-    Label Text2(string text, Font font, Color color, int gapAfter = 8) {
+    Label AddText(string text, Font font, Color color, int gapAfter = 8) {
       int w = WidthIn;
       Size s = TextRenderer.MeasureText(text, font, new Size(w, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
       Label l = new Label { Text = text, Font = font, ForeColor = color, BackColor = host.BackColor,
@@ -300,7 +300,7 @@ namespace Evleria.Gta5Installer {
       if (edge != null) c.Edge = edge.Value;
       c.SetBounds(Px(Side), y, Px(W) - Px(Side) * 2, Px(10));
       content.Controls.Add(c);
-      // From here until CloseCard, Text2 and Row add to the card, and y counts from the card's
+      // From here until CloseCard, AddText and Row add to the card, and y counts from the card's
       // top.
       host = c; cardTop = y; y = Px(16);
       return c;
@@ -319,7 +319,7 @@ namespace Evleria.Gta5Installer {
 
     void Banner(string text, Color edge) {
       OpenCard(edge);
-      Text2(text, fBody, edge == Theme.Warn ? Theme.Warn : edge == Theme.Bad ? Theme.Bad : Theme.Text, 4);
+      AddText(text, fBody, edge == Theme.Warn ? Theme.Warn : edge == Theme.Bad ? Theme.Bad : Theme.Text, 4);
       CloseCard();
     }
 
@@ -366,9 +366,9 @@ namespace Evleria.Gta5Installer {
     void ShowWelcome() {
       Page("welcome");
       mode = "install";
-      Text2(L.S("w.title"), fTitle, Theme.Text, 2);
-      Text2(L.S("w.version", Program.Version), fSmall, Theme.BrandText, 10);
-      Text2(L.S("w.lead"), fBody, Theme.Text2, 18);
+      AddText(L.S("w.title"), fTitle, Theme.Text, 2);
+      AddText(L.S("w.version", Program.Version), fSmall, Theme.BrandText, 10);
+      AddText(L.S("w.lead"), fBody, Theme.Text2, 18);
       OpenCard();
       Row("\u2713", Theme.Ok, L.S("w.a1"), L.S("w.a1d"));
       Row("\u2713", Theme.Ok, L.S("w.a2"), L.S("w.a2d"));
@@ -388,7 +388,7 @@ namespace Evleria.Gta5Installer {
       // are offered an update rather than a repair.
       if (known && Version.TryParse(inst.Version, out iv) && Version.TryParse(Program.Version, out bv)) cmp = iv.CompareTo(bv);
 
-      Text2(L.S("m.title"), fTitle, Theme.Text, 10);
+      AddText(L.S("m.title"), fTitle, Theme.Text, 10);
       OpenCard();
       Row("\u2713", Theme.Ok, L.S("m.version", known ? inst.Version : L.S("m.unknownVersion")));
       Row("\u2022", Theme.Text3, L.S("m.folder", ShortPath(inst.GameDir, fBody, WidthIn - Px(110))),
@@ -414,8 +414,8 @@ namespace Evleria.Gta5Installer {
 
     void ShowFolder() {
       Page("folder");
-      Text2(L.S("f.title"), fTitle, Theme.Text, 2);
-      Text2(L.S("f.lead"), fBody, Theme.Text2, 12);
+      AddText(L.S("f.title"), fTitle, Theme.Text, 2);
+      AddText(L.S("f.lead"), fBody, Theme.Text2, 12);
 
       // When updating or repairing an existing install, the folder is fixed to that install. Both
       // the picker and Browse are disabled.
@@ -434,7 +434,7 @@ namespace Evleria.Gta5Installer {
       y += Px(44);
 
       if (!lockedToFound)
-        Text2(found.Count == 0 ? L.S("f.found0") : found.Count == 1 ? L.S("f.found1") : L.S("f.foundN", found.Count),
+        AddText(found.Count == 0 ? L.S("f.found0") : found.Count == 1 ? L.S("f.found1") : L.S("f.foundN", found.Count),
           fSmall, Theme.Text3, 12);
 
       Panel checks = new Panel { BackColor = Theme.Bg };
@@ -555,8 +555,8 @@ namespace Evleria.Gta5Installer {
       // Fix buttons appear only for a Legacy game with something missing. They stay disabled while
       // the game runs or a job is active.
       if (r.IsLegacy && !r.Ready) {
-        Text2(L.S("missing"), fSmall, Theme.Text2, 6);
-        if (prereqNote != null) Text2(prereqNote, fSmall, prereqBad ? Theme.Bad : Theme.BrandText, 6);
+        AddText(L.S("missing"), fSmall, Theme.Text2, 6);
+        if (prereqNote != null) AddText(prereqNote, fSmall, prereqBad ? Theme.Bad : Theme.BrandText, 6);
         FlatButton fix = new FlatButton { Text = L.S("b.fix"), Look = FlatButton.Kind.Primary,
           Enabled = !working && gameClosed };
         fix.SetBounds(LeftIn, y, Px(240), Px(36));
@@ -572,9 +572,9 @@ namespace Evleria.Gta5Installer {
         }
         y += Px(44);
       }
-      else if (prereqNote != null && !prereqBad) Text2(prereqNote, fSmall, Theme.Ok, 2);
+      else if (prereqNote != null && !prereqBad) AddText(prereqNote, fSmall, Theme.Ok, 2);
 
-      if (strayed) Text2(L.S("elsewhere", strayDir), fSmall, Theme.Warn, 2);
+      if (strayed) AddText(L.S("elsewhere", strayDir), fSmall, Theme.Warn, 2);
 
       card.Height = y + Px(6);
       host = oldHost; y = oldY;
@@ -664,9 +664,9 @@ namespace Evleria.Gta5Installer {
       try { plan = engine.PlanInstall(dir); }
       catch (InstallError e) { ShowError(e.Message); return; }
 
-      Text2(L.S(mode == "update" ? "s.titleUpdate" : mode == "repair" ? "s.titleRepair" : "s.title"),
+      AddText(L.S(mode == "update" ? "s.titleUpdate" : mode == "repair" ? "s.titleRepair" : "s.title"),
         fTitle, Theme.Text, 2);
-      Text2(ShortPath(dir, fSmall, WidthIn - Px(20)), fSmall, Theme.Text3, 12);
+      AddText(ShortPath(dir, fSmall, WidthIn - Px(20)), fSmall, Theme.Text3, 12);
 
       OpenCard();
       Group("s.add", plan, "add", "+", Theme.Ok);
@@ -676,11 +676,11 @@ namespace Evleria.Gta5Installer {
       CloseCard();
 
       OpenCard();
-      Text2(L.S("s.keep"), fStrong, Theme.Text, 3);
-      Text2(L.S("s.keepD"), fSmall, Theme.Text2, 2);
+      AddText(L.S("s.keep"), fStrong, Theme.Text, 3);
+      AddText(L.S("s.keepD"), fSmall, Theme.Text2, 2);
       CloseCard();
 
-      Text2(L.S("s.pair"), fSmall, Theme.BrandText, 2);
+      AddText(L.S("s.pair"), fSmall, Theme.BrandText, 2);
 
       string key = mode == "update" ? "b.update" : mode == "repair" ? "b.repair" : "b.install";
       SetButton(back, L.S("b.back"), ShowFolder);
@@ -690,7 +690,7 @@ namespace Evleria.Gta5Installer {
     void Group(string titleKey, InstallPlan plan, string kind, string sign, Color color) {
       List<PlanItem> items = plan.Items.Where(i => i.Kind == kind).ToList();
       if (items.Count == 0) return;
-      Text2(L.S(titleKey), fStrong, Theme.Text, 5);
+      AddText(L.S(titleKey), fStrong, Theme.Text, 5);
       foreach (PlanItem it in items) Row(sign, color, L.S(Owned.NameKey(it.Rel)), null, Theme.Text2);
     }
 
@@ -698,7 +698,7 @@ namespace Evleria.Gta5Installer {
 
     void DrawProgressPage() {
       Page("progress");
-      Text2(L.S("p.title"), fTitle, Theme.Text, 12);
+      AddText(L.S("p.title"), fTitle, Theme.Text, 12);
       stepSign.Clear(); stepName.Clear();
       OpenCard();
       // These keys must match the step keys the engine reports. SetStep ignores any key not in
@@ -719,7 +719,7 @@ namespace Evleria.Gta5Installer {
       }
       CloseCard();
       codeCard = OpenCard(Theme.Brand);
-      Text2(L.S("p.code"), fBody, Theme.Text, 4);
+      AddText(L.S("p.code"), fBody, Theme.Text, 4);
       codeLabel = new Label { Text = "", Font = fCode, ForeColor = Color.White, BackColor = host.BackColor,
         TextAlign = ContentAlignment.MiddleCenter };
       codeLabel.SetBounds(LeftIn, y, WidthIn, Px(62));
@@ -816,7 +816,7 @@ namespace Evleria.Gta5Installer {
     void ShowError(string msg) {
       // The current step key is reused, so the stepper keeps its position on the error page.
       Page(step);
-      Text2(L.S("p.titleFail"), fTitle, Theme.Text, 12);
+      AddText(L.S("p.titleFail"), fTitle, Theme.Text, 12);
       Banner(msg, Theme.Bad);
       SetButton(back, L.S("b.back"), delegate { inst = FindInstalled(); if (inst != null) ShowManage(); else ShowWelcome(); });
       SetButton(secondary, L.S("b.close"), Close);
@@ -826,17 +826,17 @@ namespace Evleria.Gta5Installer {
 
     void ShowDone() {
       Page("done");
-      Text2("\u2713", fCode, Theme.Ok, 2);
-      Text2(L.S(mode == "update" ? "d.titleUpdate" : mode == "repair" ? "d.titleRepair" : "d.title"),
+      AddText("\u2713", fCode, Theme.Ok, 2);
+      AddText(L.S(mode == "update" ? "d.titleUpdate" : mode == "repair" ? "d.titleRepair" : "d.title"),
         fTitle, Theme.Text, 4);
-      Text2(L.S("d.version", Program.Version), fBody, Theme.BrandText, 16);
+      AddText(L.S("d.version", Program.Version), fBody, Theme.BrandText, 16);
       OpenCard();
-      Text2(L.S("d.next"), fStrong, Theme.Text, 4);
-      Text2(L.S("d.nextD"), fBody, Theme.Text2, 8);
+      AddText(L.S("d.next"), fStrong, Theme.Text, 4);
+      AddText(L.S("d.nextD"), fBody, Theme.Text2, 8);
       // Status is queried on the UI thread after a successful install.
       string st = engine.Status(dir);
-      Text2(st, fSmall, Theme.Text3, 2);
-      if (!String.IsNullOrEmpty(engine.MenyooNote)) Text2(engine.MenyooNote, fSmall, Theme.Text3, 2);
+      AddText(st, fSmall, Theme.Text3, 2);
+      if (!String.IsNullOrEmpty(engine.MenyooNote)) AddText(engine.MenyooNote, fSmall, Theme.Text3, 2);
       CloseCard();
       SetButton(primary, L.S("b.finish"), Close);
     }
@@ -852,9 +852,9 @@ namespace Evleria.Gta5Installer {
 
     void DrawRemove(RemovePlan plan) {
       Page("remove");
-      Text2(L.S("r.title"), fTitle, Theme.Text, 2);
-      Text2(L.S("r.lead"), fBody, Theme.Text2, 2);
-      Text2(ShortPath(plan.GameDir, fSmall, WidthIn - Px(20)), fSmall, Theme.Text3, 12);
+      AddText(L.S("r.title"), fTitle, Theme.Text, 2);
+      AddText(L.S("r.lead"), fBody, Theme.Text2, 2);
+      AddText(ShortPath(plan.GameDir, fSmall, WidthIn - Px(20)), fSmall, Theme.Text3, 12);
 
       if (plan.FolderGone) Banner(L.S("r.gone"), Theme.Warn);
       if (plan.NoManifest) Banner(L.S("r.noManifest"), Theme.Warn);
@@ -872,19 +872,19 @@ namespace Evleria.Gta5Installer {
       if (plan.NoBackup.Count > 0)
         Row("!", Theme.Warn, L.S("r.noBackup"), string.Join(", ", plan.NoBackup.ToArray()), Theme.Warn);
       if (plan.Remove.Count == 0 && plan.Restore.Count == 0 && plan.Changed.Count == 0 && plan.NoBackup.Count == 0)
-        Text2(L.S("r.nothing"), fBody, Theme.Text2, 4);
+        AddText(L.S("r.nothing"), fBody, Theme.Text2, 4);
       CloseCard();
 
       OpenCard();
-      Text2(L.S("r.stay"), fStrong, Theme.Text, 3);
-      Text2(L.S("r.stayD"), fSmall, Theme.Text2, 3);
-      if (plan.Shared.Count > 0) Text2(L.S("r.shared", string.Join(", ", plan.Shared.ToArray())), fSmall, Theme.Text2, 3);
-      if (plan.AsiKept) Text2(L.S("r.asiKept"), fSmall, Theme.Warn, 3);
+      AddText(L.S("r.stay"), fStrong, Theme.Text, 3);
+      AddText(L.S("r.stayD"), fSmall, Theme.Text2, 3);
+      if (plan.Shared.Count > 0) AddText(L.S("r.shared", string.Join(", ", plan.Shared.ToArray())), fSmall, Theme.Text2, 3);
+      if (plan.AsiKept) AddText(L.S("r.asiKept"), fSmall, Theme.Warn, 3);
       CloseCard();
 
       // Shown only while the game runs. The watch hides it and enables Remove once the game is
       // closed.
-      Label running = Text2(L.S("c.open"), fStrong, Theme.Bad, 2);
+      Label running = AddText(L.S("c.open"), fStrong, Theme.Bad, 2);
       onWatch = delegate {
         bool gameClosed = Checks.RunningGame().Length == 0;
         running.Visible = !gameClosed;
@@ -923,7 +923,7 @@ namespace Evleria.Gta5Installer {
 
     void ShowRemoveFailed(string msg) {
       Page("remove");
-      Text2(L.S("p.titleFail"), fTitle, Theme.Text, 12);
+      AddText(L.S("p.titleFail"), fTitle, Theme.Text, 12);
       Banner(msg, Theme.Bad);
       SetButton(back, L.S("b.back"), ShowRemove);
       SetButton(primary, L.S("b.retry"), ShowRemove);
@@ -935,8 +935,8 @@ namespace Evleria.Gta5Installer {
       // After removal, the cached install is cleared so later navigation does not offer to manage
       // it.
       inst = null;
-      Text2("\u2713", fCode, Theme.Ok, 2);
-      Text2(L.S("r.doneTitle"), fTitle, Theme.Text, 12);
+      AddText("\u2713", fCode, Theme.Ok, 2);
+      AddText(L.S("r.doneTitle"), fTitle, Theme.Text, 12);
       OpenCard();
       if (res.Removed.Count > 0)
         Row("\u2715", Theme.Text2, L.S("r.removed"),
