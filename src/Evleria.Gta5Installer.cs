@@ -67,7 +67,7 @@ namespace Evleria.Gta5Installer {
             bool any = false;
             foreach (var d in Directory.GetDirectories(tx)) {
                 try {
-                    // path rule (inside the reversal closure): only restore/remove file paths under the selected game folder or the supporting folder, and saved keeps under this transaction's own folder — a forged journal must not rewrite arbitrary files
+                    // A forged journal must not rewrite arbitrary files.
                     var j = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Journal>(File.ReadAllText(Path.Combine(d, "journal.json")));
                     string game = Path.GetFullPath(j.gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, own = Path.GetFullPath(state).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     // Keeps only entries whose target resolves under the game folder, if it holds the

@@ -9,7 +9,7 @@ namespace Evleria.Gta5Installer
     {
         public const string Version = "1.8.15";
 
-        // Prüft, ob diese Datei signiert ist (für den Signierungs-Schritt)
+        // Prüft, ob diese Datei signiert ist
         public static bool HasSignature()
         {
             // An unsigned file makes CreateFromSignedFile throw, which is reported as false.
