@@ -285,8 +285,7 @@ namespace Evleria.Gta5Installer {
         Manifest stateOld = Manifest.Load(opt.State);
         if (stateOld != null && !Same(stateOld.gameDir, dir)
             && Directory.Exists(stateOld.gameDir)
-            && (File.Exists(Path.Combine(stateOld.gameDir, "GTA5.exe"))
-              || File.Exists(Path.Combine(stateOld.gameDir, "GTA5_Enhanced.exe")))) {
+            && Checks.HoldsGame(stateOld.gameDir)) {
           Manifest found = ManifestFor(stateOld.gameDir);
           if (found != null && found.files.Any(f =>
             File.Exists(Path.Combine(stateOld.gameDir, f.rel.Replace('/', Path.DirectorySeparatorChar)))))
@@ -571,8 +570,7 @@ namespace Evleria.Gta5Installer {
       // the manifest says which path once belonged to it, never that it still
       // is, and a fake tree or a moved record must not turn an unrelated file
       // with the same name into something to delete.
-      if (!File.Exists(Path.Combine(d, "GTA5.exe"))
-          && !File.Exists(Path.Combine(d, "GTA5_Enhanced.exe"))) throw new InstallError("notGame", L.S("c.noGame"));
+      if (!Checks.HoldsGame(d)) throw new InstallError("notGame", L.S("c.noGame"));
       string logo = LogoSha();
 
       // With no manifest, every known path is tried with an empty entry, so only a file that

@@ -74,7 +74,7 @@ namespace Evleria.Gta5Installer {
                     // game, or the state folder and whose saved copy, if any, lies in this
                     // transaction's own folder; the trailing separator stops a sibling like "Game2"
                     // from matching "Game".
-                    bool isGame = File.Exists(game + "GTA5.exe") || File.Exists(game + "GTA5_Enhanced.exe");
+                    bool isGame = Checks.HoldsGame(game);
                     j.entries = j.entries.Where(e => { string px = Path.GetFullPath(e.path); return ((isGame && px.StartsWith(game, StringComparison.OrdinalIgnoreCase)) || px.StartsWith(own, StringComparison.OrdinalIgnoreCase)) && (e.saved == null || Path.GetFullPath(e.saved).StartsWith(Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)); }).ToList();
                     if (!Undo(j)) continue;
                     any = true;

@@ -227,6 +227,11 @@ internal static class Checks {
         return r;
     }
 
+    // Either exe makes a folder the game's, Legacy or Enhanced.
+    public static bool HoldsGame(string dir) {
+        return File.Exists(Path.Combine(dir, "GTA5.exe")) || File.Exists(Path.Combine(dir, "GTA5_Enhanced.exe"));
+    }
+
     public static string[] RunningGame() {
         string[] names = { "GTA5", "PlayGTAV", "GTAVLauncher" };
         return names.Where(n => {
